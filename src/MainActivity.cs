@@ -9,7 +9,6 @@ using Android.Runtime;
 using Android.Widget;
 using AndroidX.Core.App;
 using AndroidX.Core.Content;
-using Ixritra.Funktionen;
 using WelnoZa.Platforms.Android.Klassen;
 using WelnoZa.Platforms.Android.Klassen.ApkDefinition;
 using WelnoZa.Platforms.Android.Klassen.Download;

@@ -95,7 +95,8 @@ namespace WelnoZa
                 // The delay is started before the check, so the spinner shows for at least 3
                 // seconds overall and the button cannot be pressed again during that time.
                 var delay = Task.Delay(3000); // damit es nicht so schnell geht re-funktioniert btn nicht so schnell ist doof an sich
-                // With null, UpdateAppList only acts when the stored Titel is null.
+                // With null, UpdateAppList refreshes every entry from device and server; as the
+                // stored special-update entry has no Name, it also clears SonderUpdateLäuft.
                 ApkInstaller_Modell.UpdateAppList(null);
                 await delay;
 

@@ -1,4 +1,3 @@
-using Ixritra.Funktionen;
 using WelnoZa.Platforms.Android.Klassen;
 using Microsoft.Maui.Hosting;
 

@@ -16,7 +16,8 @@ namespace WelnoZa.Platforms.Android.Klassen
         #region Konstanten Dateipfade
 
         public const string FileProvider = "de.ixritra.FileProvider";
-        public const string ServerBasePath = "https://ixritra.example/dl/";
+        public static string ServerBasePath = "https://ixritra.example/dl/";
+        public static string DownloadPhpPfad = "https://updates.example/dl/download.php?";
         #endregion Konstanten Dateipfade
 
         #region Konstanten Absender

@@ -1,11 +1,8 @@
 using Android;
 using Android.Content;
 using Android.Content.PM;
-using Android.Graphics;
-using Android.Graphics.Drawables;
 using WelnoZa.Platforms.Android.Klassen.Download;
 using WelnoZa.Platforms.Android.Klassen.Enums;
-using WelnoZa.Platforms.Android.Klassen.Extensions;
 using WelnoZa.Platforms.Android.Klassen.Installation;
 using WelnoZa.Platforms.Android.Klassen.Logging;
 using Microsoft.Maui.ApplicationModel;
@@ -152,6 +149,7 @@ namespace WelnoZa.Platforms.Android.Klassen.ApkDefinition
 
         public static void LogApkProperties(Apk apk)
         {
+            Logger.Debug("Apk: {@Apk}", apk);
         }
 
         /// <summary>
@@ -218,15 +216,15 @@ namespace WelnoZa.Platforms.Android.Klassen.ApkDefinition
         }
 
         /// <summary>
-        /// Queues every app needing a plain update that is not already queued for download or
-        /// install, so no entry is queued twice.
+        /// Queues every app that has an update and is not already queued for download or install,
+        /// so no entry is queued twice.
         /// </summary>
         public static void AlleAktualisieren()
         {
             try
             {
                 ApkInstaller_Modell.ListApps
-                    .Where(x => x.Aktion == eAktion.Aktualisieren && !x.DownloadInWarteschlange &&
+                    .Where(x => x.UpdateVorhanden && !x.DownloadInWarteschlange &&
                                 !x.InstallationInWarteschlange).ToList().ForEach(
                         x => { Downloader.AddToDownloadQueue(x); }
                     );

@@ -90,6 +90,9 @@ namespace WelnoZa.Platforms.Android.Klassen.Download
                             {
                                 app.DownloadLäuft = false;
                                 DownloadLäuft = false;
+                                // ohne Datei kein CloseWrite: die App aus der Observer-Liste nehmen,
+                                // sonst gilt die nächste fertige Datei als ihre
+                                CachePathObserver.RemoveDownloadingAppsFromList(app.Name);
                                 CustomLogger.Error(e, Logger);
                                 CustomLogger.TraceStop("DownloadAsync", Logger);
 
@@ -216,7 +219,7 @@ namespace WelnoZa.Platforms.Android.Klassen.Download
 
                 IDictionaryEnumerator postKeys = htGET.GetEnumerator();
 
-                sb.Append("https://updates.example/dl/download.php?");
+                sb.Append(Konstanten.DownloadPhpPfad);
 
                 while (postKeys.MoveNext())
                 {

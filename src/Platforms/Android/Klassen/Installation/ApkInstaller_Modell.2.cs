@@ -1,6 +1,7 @@
 using Android.Content;
 using Android.Content.PM;
 using WelnoZa.Platforms.Android.Klassen.ApkDefinition;
+using WelnoZa.Platforms.Android.Klassen.ApkDefinition.JsonHandling;
 using WelnoZa.Platforms.Android.Klassen.Download;
 using WelnoZa.Platforms.Android.Klassen.Enums;
 using IXRITRA.Logging;
@@ -12,7 +13,7 @@ using System.Text.Json;
 
 namespace WelnoZa.Platforms.Android.Klassen.Installation
 {
-    public class ApkInstaller_Modell
+    public partial class ApkInstaller_Modell
     {
         /// <summary>
         /// These packages are listed only when already installed on the device.
@@ -57,6 +58,22 @@ namespace WelnoZa.Platforms.Android.Klassen.Installation
         /// </summary>
         public static void UpdateAppList(Apk singleRefreshApk = null)
         {
+            try
+            {
+                // With a null argument the ?. yields null, so the block runs only when the stored
+                // Name is null too.
+                if (ApkViewCellViewModel_Installation_Update.Name == singleRefreshApk?.Name)
+                {
+                    // Clearing this flag lets the title-bar tap enable the special update again.
+                    Konstanten.SonderUpdateLäuft = false;
+                    ApkViewListSaveJson.Instanz.Set(singleRefreshApk);
+                }
+            }
+            catch (Exception ex)
+            {
+                CustomLogger.Error(ex, Logger);
+            }
+
             #region Refresh Button Text
 
             lock (ListApps)

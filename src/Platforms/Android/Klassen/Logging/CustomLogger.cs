@@ -65,10 +65,12 @@ namespace WelnoZa.Platforms.Android.Klassen.Logging
 
         public static void TraceStart(string memberName, ILogger logger)
         {
+            logger.Verbose("Start {MemberName:l}", memberName);
         }
 
         public static void TraceStop(string memberName, ILogger logger)
         {
+            logger.Verbose("Stop {MemberName:l}", memberName);
         }
 
         public static void Error(Exception ex, ILogger logger)
@@ -78,10 +80,12 @@ namespace WelnoZa.Platforms.Android.Klassen.Logging
 
         public static void Information(string messageTemplate, ILogger logger, params object[] propertyValues)
         {
+            logger.Information(messageTemplate, propertyValues);
         }
 
         public static void Warning(string messageTemplate, ILogger logger, params object[] propertyValues)
         {
+            logger.Warning(messageTemplate, propertyValues);
         }
     }
 }
