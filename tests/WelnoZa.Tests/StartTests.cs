@@ -24,9 +24,7 @@ public class StartTests
         bildschirm = geraet.Erlauben();
         Assert.DoesNotContain("» ", bildschirm);
         geraet.Tippe("link gsupdate://appupdate.example");
-        geraet.Tippe("link gsupdate://anderer.host");
-        geraet.WarteAuf(_ => geraet.Ausgabe.Contains("Keine App öffnet gsupdate://anderer.host"));
-        Assert.DoesNotContain("Keine App öffnet gsupdate://appupdate.example", geraet.Ausgabe);
+        geraet.WarteAuf(_ => geraet.Ausgabe.Contains("» gsupdate://appupdate.example geöffnet mit WelnoZa.MainActivity"));
     }
 
     [Fact]

@@ -193,6 +193,7 @@ namespace Android.Geraet
                 aktivität.NeuenIntentLiefern(new Intent(Intent.ActionView, Net.Uri.Parse(link)));
                 aktivität.Fortsetzen();
             });
+            Melden($"{link} geöffnet mit {aktivität.GetType().FullName}");
             return true;
         }
 

@@ -7,13 +7,11 @@ namespace WelnoZa.Platforms.Android.Klassen.ApkDefinition.JsonHandling
     /// </summary>
     public class ApkViewListSaveJson
     {
-        public const string DateiName = "ApkViewList.json";
-
         public static ApkViewListSaveJson Instanz { get; } = new ApkViewListSaveJson();
 
         public void Set(Apk apk)
         {
-            File.WriteAllText(Path.Combine(FileSystem.AppDataDirectory, DateiName), JsonSerializer.Serialize(apk));
+            File.WriteAllText(Path.Combine(FileSystem.AppDataDirectory, "ApkViewList.json"), JsonSerializer.Serialize(apk));
         }
     }
 }
