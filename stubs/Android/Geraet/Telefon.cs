@@ -69,7 +69,7 @@ namespace Android.Geraet
 
         public Microsoft.Maui.Controls.Window Fenster { get; private set; }
 
-        public Action<string> Ausgabe { get; set; } = Console.WriteLine;
+        public Action<string> Ausgabe { get; } = Console.WriteLine;
 
         public IReadOnlyList<Dialog> Dialoge
         {
