@@ -11,28 +11,23 @@ namespace Android.App
     public enum Result
     {
         Canceled = 0,
-        FirstUser = 1,
         Ok = -1
     }
 
     public enum StartCommandResult
     {
-        NotSticky = 2,
         Sticky = 1
     }
 
     [Flags]
     public enum StartCommandFlags
     {
-        Redelivery = 1,
-        Retry = 2
     }
 
     [Flags]
     public enum PendingIntentFlags
     {
         UpdateCurrent = 0x08000000,
-        Immutable = 0x04000000,
         Mutable = 0x02000000
     }
 

@@ -76,8 +76,6 @@ namespace Android.Content
 
         public Android.Net.Uri Data { get; }
 
-        public ActivityFlags Flags { get; private set; }
-
         public Bundle Extras { get; internal set; }
 
         /// <summary>Die Klasse, an die der Intent geht (explizit), sonst null.</summary>
@@ -91,7 +89,6 @@ namespace Android.Content
 
         public Intent AddFlags(ActivityFlags flags)
         {
-            Flags |= flags;
             return this;
         }
 

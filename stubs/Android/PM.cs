@@ -21,7 +21,6 @@ namespace Android.Content.PM
 
     public enum LaunchMode
     {
-        Multiple = 0,
         SingleTop = 1
     }
 
@@ -52,7 +51,6 @@ namespace Android.Content.PM
     {
         PendingUserAction = -1,
         Success = 0,
-        Failure = 1,
         FailureAborted = 3
     }
 
@@ -100,7 +98,6 @@ namespace Android.Content.PM
     {
         public const string ExtraStatus = "android.content.pm.extra.STATUS";
         public const string ExtraPackageName = "android.content.pm.extra.PACKAGE_NAME";
-        public const string ExtraSessionId = "android.content.pm.extra.SESSION_ID";
 
         private readonly Dictionary<int, Session> sitzungen = [];
         private readonly List<SessionCallback> callbacks = [];
@@ -192,9 +189,9 @@ namespace Android.Content.PM
                     }
                     installer.AbandonSession(id);
                     installer.callbacks.ForEach(x => x.OnFinished(id, ja));
-                    statusReceiver.Senden(Status(ja ? PackageInstallStatus.Success : PackageInstallStatus.FailureAborted, paket.PackageName).Setzen(ExtraSessionId, id));
+                    statusReceiver.Senden(Status(ja ? PackageInstallStatus.Success : PackageInstallStatus.FailureAborted, paket.PackageName));
                 });
-                statusReceiver.Senden(Status(PackageInstallStatus.PendingUserAction, paket.PackageName, bestätigung).Setzen(ExtraSessionId, id));
+                statusReceiver.Senden(Status(PackageInstallStatus.PendingUserAction, paket.PackageName, bestätigung));
             }
         }
 

@@ -240,16 +240,11 @@ namespace Android.Geraet
             protected override object CreatePlatformView() => new();
         }
 
-        /// <summary>Androids benannte Schriftgrößen (FontSize="Title" und so fort).</summary>
+        /// <summary>Androids benannte Schriftgröße, die MainPage.xaml nennt (FontSize="Title").</summary>
         private sealed class Schriftgrößen : IFontNamedSizeService
         {
             public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => size switch
             {
-                NamedSize.Micro => 10,
-                NamedSize.Medium => 17,
-                NamedSize.Large => 22,
-                NamedSize.Body or NamedSize.Subtitle => 16,
-                NamedSize.Caption => 12,
                 NamedSize.Title => 24,
                 _ => 14
             };

@@ -76,8 +76,6 @@ namespace Android.Geraet
         private sealed class Kontext(UiThread ui) : SynchronizationContext
         {
             public override void Post(SendOrPostCallback d, object state) => ui.Post(() => d(state));
-
-            public override void Send(SendOrPostCallback d, object state) => ui.Invoke(() => d(state));
         }
     }
 }
