@@ -33,6 +33,7 @@ namespace WelnoZa
         /// </summary>
         public static MainActivity Instanz = null;
         private const int RequestInstallPermissionCode = 1611;
+        private const int RequestUnknownSourcesCode = 11;
         public static ConnectivityManager ConnectivityManager;
 
         private static bool PermRequestAbgebrochen = false;
@@ -168,7 +169,7 @@ namespace WelnoZa
             PermRequestErfolgreich = false;
 
             Instanz.StartActivityForResult(new Intent(Android.Provider.Settings.ActionManageUnknownAppSources,
-                Android.Net.Uri.Parse($"package:{Microsoft.Maui.ApplicationModel.AppInfo.Current.PackageName}")), 11);
+                Android.Net.Uri.Parse($"package:{Microsoft.Maui.ApplicationModel.AppInfo.Current.PackageName}")), RequestUnknownSourcesCode);
             // The task completes only after OnActivityResult has set one of the two flags.
             await Task.Run(() =>
             {
@@ -182,9 +183,12 @@ namespace WelnoZa
         protected override void OnActivityResult(int requestCode, Result resultCode, Intent data)
         {
             base.OnActivityResult(requestCode, resultCode, data);
-            // Any result other than Ok, including the user backing out, counts as cancelled.
-            PermRequestAbgebrochen = resultCode != Result.Ok;
-            PermRequestErfolgreich = resultCode == Result.Ok;
+            if (requestCode != RequestUnknownSourcesCode)
+                return;
+            // The settings screen may report Canceled even after the user allowed installs, so the
+            // permission itself decides whether the request counts as cancelled.
+            PermRequestAbgebrochen = !PackageManager.CanRequestPackageInstalls();
+            PermRequestErfolgreich = !PermRequestAbgebrochen;
             if (PermRequestAbgebrochen)
             {
                 // After a cancel no install can go ahead, so every entry is unmarked as running

@@ -147,9 +147,9 @@ namespace Android.Net
 
     public sealed class ConnectivityManager : Java.Lang.Object
     {
-        public Network ActiveNetwork => new();
+        public Network ActiveNetwork => Telefon.Aktuell.Netz ? new() : null;
 
-        public NetworkCapabilities GetNetworkCapabilities(Network network) => new();
+        public NetworkCapabilities GetNetworkCapabilities(Network network) => network is null ? null : new();
     }
 }
 

@@ -90,6 +90,23 @@ public class InstallationTests
     }
 
     [Fact]
+    public void OhneNetz_LädtNichtsUndMitNetzGehenDieDownloadsWeiter()
+    {
+        using var geraet = new GeraetProzess();
+        geraet.Erlauben();
+        geraet.WarteAuf("GEOWert");
+
+        // Der Downloader wird erst ohne Netz gebraucht.
+        geraet.Tippe("netz aus");
+        geraet.Tippe("tippe GEOWert");
+        geraet.WarteAuf(_ => Zeigt(geraet, "GEOWert", @"\[installieren\] gesperrt$"));
+
+        geraet.Tippe("netz an");
+        geraet.Tippe("haupt");
+        geraet.WarteAuf("» Bestätigung: de.ixritra.flugplaner v2.1 installieren?");
+    }
+
+    [Fact]
     public void DownloadMit404_VerlässtDieSchlangeUndDerNächsteDownloadLäuft()
     {
         var daten = Directory.CreateTempSubdirectory("welnoza-server").FullName;

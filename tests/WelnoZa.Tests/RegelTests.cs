@@ -97,6 +97,49 @@ public class WarteschlangenTests(AppImTestprozess app) : IClassFixture<AppImTest
     }
 
     [Fact]
+    public async Task DownloadAsync_NachNetzwerkfehlerIstDerDownloaderWiederFrei()
+    {
+        var pfad = Konstanten.DownloadPhpPfad;
+        var apk = new Apk { Name = "Unerreichbar", PackageName = "de.ixritra.geowert" };
+        using (var weg = new UpdateServer.UpdateServer(GeraetProzess.Beispieldaten, _ => { }))
+            Konstanten.DownloadPhpPfad = weg.BasisAdresse + "download.php?";
+        Downloader.AddToDownloadQueue(apk);
+
+        await Downloader.DownloadAsync();
+        Konstanten.DownloadPhpPfad = pfad;
+
+        Assert.False(Downloader.DownloadLäuft);
+        Assert.False(apk.DownloadLäuft);
+        Assert.DoesNotContain(apk, CachePathObserver.ListDownloadingApps);
+    }
+
+    [Fact]
+    public void OnEvent_CloseWriteOhneLadendeAppBleibtOhneFolgen()
+    {
+        Assert.Empty(CachePathObserver.ListDownloadingApps);
+
+        ApkInstaller_Modell.CacheObserver.OnEvent(FileObserverEvents.CloseWrite, "Fremd.apk");
+
+        Assert.Empty(InstallManagerService.InstallQueue);
+    }
+
+    [Fact]
+    public void UpdateAppList_LässtDenEintragWährendSeinesDownloadsUnberührt()
+    {
+        var apk = ApkInstaller_Modell.ListApps.Single(x => x.Name == "GEOmobileLT");
+        apk.DownloadLäuft = true;
+        apk.DownloadProgress = 50;
+
+        ApkInstaller_Modell.UpdateAppList(apk);
+
+        Assert.True(apk.DownloadLäuft);
+        Assert.Equal(0.5, apk.DownloadProgress, 6);
+        apk.DownloadLäuft = false;
+        apk.DownloadProgress = 0;
+        apk.DisableUpdateBtn = false;
+    }
+
+    [Fact]
     public void AddApkToInstallQueue_StelltEinSonderupdateNachVorn()
     {
         var normal = new Apk { Name = "Normal", PackageName = "de.ixritra.georg" };

@@ -99,6 +99,24 @@ public class StartTests
     }
 
     [Fact]
+    public void Erlaubnis_ErlaubtLässtDieWartendenInstallationenWeiterlaufen()
+    {
+        using var geraet = new GeraetProzess();
+        geraet.WarteAuf("» Einstellungen");
+        geraet.WarteAuf("(6) Apps");
+        geraet.Tippe("haupt");
+        geraet.WarteAuf(x => x.Contains("» Bestätigung: de.ixritra.flugplaner") && geraet.Zeile("GEORG").EndsWith("gesperrt   Installation ausstehend ..."));
+
+        // Der Einstellungs-Bildschirm meldet auch nach dem Erlauben Canceled.
+        geraet.Tippe("erlauben");
+        geraet.WarteAuf(x => !x.Contains("» Einstellungen"));
+        Thread.Sleep(1000);
+        Assert.EndsWith("gesperrt   Installation ausstehend ...", geraet.Zeile("GEORG"));
+        geraet.Tippe("ja");
+        geraet.WarteAuf(x => x.Contains("» Bestätigung: de.ixritra.georg v1.0.11 installieren?"));
+    }
+
+    [Fact]
     public void Logging_SchreibtDasLogDesTagesUndLöschtDieFrüherer()
     {
         var heute = DateTime.Now;

@@ -10,7 +10,7 @@ namespace Android.Geraet
 {
     public sealed class Bildschirm
     {
-        public const string Hilfe = "Befehle: tippe <App> | zelle <App> | haupt | sonderupdate | erlauben | abbrechen | ja | nein | ok | link <Uri> | ende";
+        public const string Hilfe = "Befehle: tippe <App> | zelle <App> | haupt | sonderupdate | erlauben | abbrechen | ja | nein | ok | link <Uri> | netz an|aus | ende";
 
         private readonly Telefon telefon;
         private string letzter = "";
@@ -87,6 +87,7 @@ namespace Android.Geraet
                 "ja" or "erlauben" or "ok" => telefon.Antworten(true) ? null : "Kein Dialog offen.",
                 "nein" or "abbrechen" => telefon.Antworten(false) ? null : "Kein Dialog offen.",
                 "link" when teile.Length == 2 => telefon.LinkÖffnen(teile[1]) ? null : "Keine App öffnet " + teile[1],
+                "netz" when teile.Length == 2 && teile[1] is "an" or "aus" => NetzSchalten(teile[1] == "an"),
                 "" => null,
                 _ => telefon.Ui.Invoke(() => Tippen(teile[0], teile.Length == 2 ? teile[1] : null))
             };
@@ -121,6 +122,13 @@ namespace Android.Geraet
                 default:
                     return Hilfe;
             }
+        }
+
+        private string NetzSchalten(bool an)
+        {
+            telefon.Netz = an;
+            telefon.Melden("Netz " + (an ? "an" : "aus"));
+            return null;
         }
 
         private static string Klicken(Button knopf)

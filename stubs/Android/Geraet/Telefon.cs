@@ -63,6 +63,9 @@ namespace Android.Geraet
 
         public int BandbreiteKbps => 50000;
 
+        /// <summary>Ohne Netz hat das Telefon kein aktives Netzwerk und Essentials meldet keinen Internetzugang.</summary>
+        public bool Netz { get; set; } = true;
+
         public PackageManager PackageManager { get; } = new();
 
         public ContentResolver ContentResolver { get; } = new();
@@ -151,8 +154,10 @@ namespace Android.Geraet
                 throw new ActivityNotFoundException(intent.Action);
             DialogÖffnen(new Dialog($"Einstellungen: Apps aus unbekannten Quellen installieren ({intent.Data}) [erlauben|abbrechen]", ja =>
             {
+                // Verlassen wird der Bildschirm mit Zurück: das Ergebnis ist Canceled, auch wenn erlaubt
+                // wurde; ob erlaubt ist, sagt nur CanRequestPackageInstalls().
                 UnbekannteQuellenErlaubt |= ja;
-                activity.ErgebnisLiefern(requestCode, ja ? Result.Ok : Result.Canceled);
+                activity.ErgebnisLiefern(requestCode, Result.Canceled);
             }));
         }
 
@@ -224,7 +229,7 @@ namespace Android.Geraet
         public Task<Stream> OpenAppPackageFileAsync(string filename) => Task.FromResult<Stream>(File.OpenRead(Path.Combine(AppContext.BaseDirectory, filename)));
         public Task<bool> AppPackageFileExistsAsync(string filename) => Task.FromResult(File.Exists(Path.Combine(AppContext.BaseDirectory, filename)));
         public IEnumerable<ConnectionProfile> ConnectionProfiles => [ConnectionProfile.WiFi];
-        public NetworkAccess NetworkAccess => NetworkAccess.Internet;
+        public NetworkAccess NetworkAccess => Netz ? NetworkAccess.Internet : NetworkAccess.None;
         public event EventHandler<ConnectivityChangedEventArgs> ConnectivityChanged { add { } remove { } }
 
         public sealed class ActivityNotFoundException(string action) : Exception("Keine Activity für " + action);

@@ -92,7 +92,8 @@ namespace WelnoZa.Platforms.Android.Klassen.ApkDefinition
                 VersionName = app.VersionName;
                 UpdateVorhanden = app.UpdateVorhanden;
                 DownloadAbgeschlossen = app.DownloadAbgeschlossen;
-                DownloadProgress = app.DownloadProgress;
+                // The getter gives the stored fraction, the setter takes a percentage.
+                DownloadProgress = app.DownloadProgress * 100;
                 DownloadSavePath = app.DownloadSavePath;
                 DownloadLäuft = app.DownloadLäuft;
                 InstallationInWarteschlange = app.InstallationInWarteschlange;
@@ -487,14 +488,14 @@ namespace WelnoZa.Platforms.Android.Klassen.ApkDefinition
                 CustomLogger.Information("FileUri: {uri:l}", Logger, fileUri);
 
                 global::Android.Content.Context appCtx = MainActivity.Instanz;
-                var inputStream = appCtx.ContentResolver.OpenInputStream(fileUri);
+                using var inputStream = appCtx.ContentResolver.OpenInputStream(fileUri);
 
-                var outputStream = session.OpenWrite("package", 0, -1);
+                using var outputStream = session.OpenWrite("package", 0, -1);
 
                 inputStream?.CopyTo(outputStream);
 
-                // Checked only after CopyTo, which the null-conditional skips; the output stream
-                // stays open on this path.
+                // Checked only after CopyTo, which the null-conditional skips; on this path and on
+                // an exception the using declarations close both streams.
                 if (inputStream == null)
                 {
                     CustomLogger.Error(new Exception("Inputstream is null"), Logger);

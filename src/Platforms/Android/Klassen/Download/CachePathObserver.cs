@@ -23,6 +23,7 @@ namespace WelnoZa.Platforms.Android.Klassen.Download
         /// <param name="path"></param>
         public override async void OnEvent([GeneratedEnum] FileObserverEvents e, string path)
         {
+            Apk apkModel = null;
             try
             {
                 // prüfe ob das Event ausgelöst wurde, weil eine Datei im Cache-Verzeichnis fertig geschrieben wurde (also der Download abgeschlossen ist)
@@ -31,7 +32,7 @@ namespace WelnoZa.Platforms.Android.Klassen.Download
                     CustomLogger.TraceStart("OnEvent", Logger);
 
                     // hole das als erstes hinzugefügte App-Modell
-                    var apkModel = ListDownloadingApps[0];
+                    apkModel = ListDownloadingApps[0];
 
                     CustomLogger.Information("Apkname: {Name:l}", Logger, apkModel.Name);
 
@@ -64,10 +65,10 @@ namespace WelnoZa.Platforms.Android.Klassen.Download
             {
                 CustomLogger.Error(ex, Logger);
 
-                // gelöschte zuerst heruntergeladene Datei wieder von der Handy-Oberfläche löschen...
-                ListDownloadingApps[0]?.ArchiveAusCacheLöschen();
-
-                ListDownloadingApps.RemoveAt(0); ;
+                // die Datei der App dieses Events wieder von der Handy-Oberfläche löschen, solange sie
+                // noch in der Observer-Liste steht (nicht die der nächsten App)...
+                if (ListDownloadingApps.Remove(apkModel))
+                    apkModel.ArchiveAusCacheLöschen();
             }
         }
 

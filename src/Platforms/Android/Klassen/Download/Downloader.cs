@@ -75,94 +75,111 @@ namespace WelnoZa.Platforms.Android.Klassen.Download
             #region download
             if (IstInternetVerfügbar)
             {
-                using (HttpClient client = new HttpClient())
+                try
                 {
-                    using (HttpResponseMessage response = await client.GetAsync(GetLink(app), HttpCompletionOption.ResponseHeadersRead))
+                    using (HttpClient client = new HttpClient())
                     {
-                        try
+                        using (HttpResponseMessage response = await client.GetAsync(GetLink(app), HttpCompletionOption.ResponseHeadersRead))
                         {
-                            // prüfe ob der Download erfolgreich war
                             try
                             {
-                                response.EnsureSuccessStatusCode();
+                                // prüfe ob der Download erfolgreich war
+                                try
+                                {
+                                    response.EnsureSuccessStatusCode();
+                                }
+                                catch (Exception e)
+                                {
+                                    app.DownloadLäuft = false;
+                                    DownloadLäuft = false;
+                                    // ohne Datei kein CloseWrite: die App aus der Observer-Liste nehmen,
+                                    // sonst gilt die nächste fertige Datei als ihre
+                                    CachePathObserver.RemoveDownloadingAppsFromList(app.Name);
+                                    CustomLogger.Error(e, Logger);
+                                    CustomLogger.TraceStop("DownloadAsync", Logger);
+
+                                    // liegt ein Download im Queue vor dann starte den nächsten Download
+                                    if (DownloadQueue.Count != 0)
+                                    {
+                                        // Herunterladen der APK via await rekursiv aufrufbar
+                                        await DownloadAsync();
+                                    }
+                                    return;
+                                }
+
+                                // die Download Größe von der ersten Response "Content-Length" ...
+                                int content_length = int.Parse(response.Content.Headers.First(h => h.Key.Equals("Content-Length")).Value.First());
+
+                                using (var contentStream = await response.Content.ReadAsStreamAsync())
+                                using (Stream downloadStream =
+                                    new FileStream(app.DownloadSavePath, FileMode.Create, FileAccess.Write, FileShare.None, DownloadBuffer, true))
+                                {
+                                    // Variablen initialisieren
+                                    long totalRead = 0;
+                                    long totalReads = 0;
+                                    bool isMoreToRead = true;
+                                    byte[] buffer = new byte[DownloadBuffer];
+
+                                    while (isMoreToRead)
+                                    {
+                                        int read = await contentStream.ReadAsync(buffer, 0, DownloadBuffer);
+
+                                        if (read == 0)
+                                        {
+                                            isMoreToRead = false;
+                                        }
+                                        else
+                                        {
+                                            await downloadStream.WriteAsync(buffer, 0, read);
+
+                                            totalRead += read;
+                                            totalReads += 1;
+
+                                            // berechne den Aktuellen Prozentsatz...
+                                            double prog = Math.Round((Double)(100.0 / content_length * totalRead), 2);
+
+                                            // ProgressBar auf den neuen Wert setzen
+                                            app.DownloadProgress = prog;
+                                        }
+                                    }
+
+                                    // setze das Flag für die App auf Download fertig
+                                    app.DownloadAbgeschlossen = true;
+                                    app.DownloadLäuft = false;
+
+                                    // flush and close the streams
+                                    await downloadStream.FlushAsync();
+                                    downloadStream.Close();
+                                }
                             }
-                            catch (Exception e)
+                            catch (Exception ex)
                             {
                                 app.DownloadLäuft = false;
-                                DownloadLäuft = false;
-                                // ohne Datei kein CloseWrite: die App aus der Observer-Liste nehmen,
-                                // sonst gilt die nächste fertige Datei als ihre
-                                CachePathObserver.RemoveDownloadingAppsFromList(app.Name);
-                                CustomLogger.Error(e, Logger);
+
+                                // falls der Download aufgrund eines Fehlers abgebrochen wird,
+                                // muss die teilweise heruntergeladene Datei gelöscht werden...
+                                app.ArchiveAusCacheLöschen();
+                                CustomLogger.Error(ex, Logger);
                                 CustomLogger.TraceStop("DownloadAsync", Logger);
-
-                                // liegt ein Download im Queue vor dann starte den nächsten Download
-                                if (DownloadQueue.Count != 0)
-                                {
-                                    // Herunterladen der APK via await rekursiv aufrufbar
-                                    await DownloadAsync();
-                                }
-                                return;
                             }
-
-                            // die Download Größe von der ersten Response "Content-Length" ...
-                            int content_length = int.Parse(response.Content.Headers.First(h => h.Key.Equals("Content-Length")).Value.First());
-
-                            using (var contentStream = await response.Content.ReadAsStreamAsync())
-                            using (Stream downloadStream =
-                                new FileStream(app.DownloadSavePath, FileMode.Create, FileAccess.Write, FileShare.None, DownloadBuffer, true))
-                            {
-                                // Variablen initialisieren
-                                long totalRead = 0;
-                                long totalReads = 0;
-                                bool isMoreToRead = true;
-                                byte[] buffer = new byte[DownloadBuffer];
-
-                                while (isMoreToRead)
-                                {
-                                    int read = await contentStream.ReadAsync(buffer, 0, DownloadBuffer);
-
-                                    if (read == 0)
-                                    {
-                                        isMoreToRead = false;
-                                    }
-                                    else
-                                    {
-                                        await downloadStream.WriteAsync(buffer, 0, read);
-
-                                        totalRead += read;
-                                        totalReads += 1;
-
-                                        // berechne den Aktuellen Prozentsatz...
-                                        double prog = Math.Round((Double)(100.0 / content_length * totalRead), 2);
-
-                                        // ProgressBar auf den neuen Wert setzen
-                                        app.DownloadProgress = prog;
-                                    }
-                                }
-
-                                // setze das Flag für die App auf Download fertig
-                                app.DownloadAbgeschlossen = true;
-                                app.DownloadLäuft = false;
-
-                                // flush and close the streams
-                                await downloadStream.FlushAsync();
-                                downloadStream.Close();
-                            }
-                        }
-                        catch (Exception ex)
-                        {
-                            app.DownloadLäuft = false;
-
-                            // falls der Download aufgrund eines Fehlers abgebrochen wird,
-                            // muss die teilweise heruntergeladene Datei gelöscht werden...
-                            app.ArchiveAusCacheLöschen();
-                            CustomLogger.Error(ex, Logger);
-                            CustomLogger.TraceStop("DownloadAsync", Logger);
                         }
                     }
                 }
+                catch (Exception ex)
+                {
+                    // Netzwerkfehler oder Timeout vor der Antwort: ohne Datei kein CloseWrite, die App
+                    // verlässt die Observer-Liste, und der nächste Download kann starten
+                    app.DownloadLäuft = false;
+                    CachePathObserver.RemoveDownloadingAppsFromList(app.Name);
+                    CustomLogger.Error(ex, Logger);
+                }
 
+            }
+            else
+            {
+                // ohne Internet kein Download: die App gilt nicht länger als ladend
+                app.DownloadLäuft = false;
+                CachePathObserver.RemoveDownloadingAppsFromList(app.Name);
             }
             #endregion
 
@@ -184,7 +201,7 @@ namespace WelnoZa.Platforms.Android.Klassen.Download
         {
             using (var connectivityManager = MainActivity.ConnectivityManager)
             {
-                int buffer = (int)Math.Round(Math.Round((connectivityManager.GetNetworkCapabilities(connectivityManager.ActiveNetwork).LinkDownstreamBandwidthKbps / 1000) / 8.388608 / 8.388608, 3) * 1024 * 10, 0);
+                int buffer = (int)Math.Round(Math.Round(((connectivityManager.GetNetworkCapabilities(connectivityManager.ActiveNetwork)?.LinkDownstreamBandwidthKbps ?? 0) / 1000) / 8.388608 / 8.388608, 3) * 1024 * 10, 0);
                 if (buffer == 0) buffer = 4096;
                 return buffer;
             }

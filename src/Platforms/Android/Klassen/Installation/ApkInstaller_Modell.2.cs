@@ -131,7 +131,7 @@ namespace WelnoZa.Platforms.Android.Klassen.Installation
                             Apk neueApp = await GetAppAsync(singleRefreshApk.PackageName, istInstalliert);
                             // A single refresh is skipped while that app is downloading or
                             // installing, or when fetching its info failed.
-                            if (neueApp is null || neueApp.DisableUpdateBtn || neueApp.DownloadLäuft || neueApp.InstallationLäuft)
+                            if (neueApp is null || neueApp.DisableUpdateBtn || singleRefreshApk.DownloadLäuft || singleRefreshApk.InstallationLäuft)
                             {
                                 return;
                             }
