@@ -23,7 +23,7 @@ namespace WelnoZa
     /// Being SingleTop means an install-result PendingIntent aimed at this activity arrives through
     /// OnNewIntent instead of starting a second copy.
     /// </summary>
-    [Activity(Name = "de.ixritra.ixritra_apps_updater.MainActivity", Theme = "@style/Maui.SplashTheme", MainLauncher = true, ConfigurationChanges = ConfigChanges.ScreenSize | ConfigChanges.Orientation | ConfigChanges.UiMode | ConfigChanges.ScreenLayout | ConfigChanges.SmallestScreenSize | ConfigChanges.Density, LaunchMode = LaunchMode.SingleTop, ResumeWhilePausing = true, Exported = true, Icon = "@mipmap/appicon", RoundIcon = "@mipmap/appicon")]
+    [Activity(Name = Konstanten.MainActivityName, Theme = Konstanten.MainTheme, MainLauncher = true, ConfigurationChanges = ConfigChanges.ScreenSize | ConfigChanges.Orientation | ConfigChanges.UiMode | ConfigChanges.ScreenLayout | ConfigChanges.SmallestScreenSize | ConfigChanges.Density, LaunchMode = LaunchMode.SingleTop, ResumeWhilePausing = true, Exported = true, Icon = "@mipmap/appicon", RoundIcon = "@mipmap/appicon")]
     [IntentFilter([Intent.ActionView], Categories = [Intent.CategoryDefault, Intent.CategoryBrowsable], DataScheme = "gsupdate", DataHost = "appupdate.example")]
     public class MainActivity : MauiAppCompatActivity
     {
@@ -148,7 +148,7 @@ namespace WelnoZa
             // A null context falls back to the current activity instance.
             context ??= Instanz;
 
-            var intent = new Intent(Instanz, Instanz.Class).SetAction("APK_INSTALLIEREN");
+            var intent = new Intent(Instanz, Instanz.Class).SetAction(Konstanten.ApkInstallierenIntentSenderString);
             // From Android T, mutability flags are mandatory when creating a PendingIntent.
             // The mutability flag should only be FLAG_MUTABLE and FLAG_IMMUTABLE should be
             // used for most cases. PackageInstaller is not able to use the FLAG_IMMUTABLE.
@@ -208,7 +208,7 @@ namespace WelnoZa
             if (intent.Extras != null)
             {
                 var action = intent.Action;
-                if (action == "APK_INSTALLIEREN")
+                if (action == Konstanten.ApkInstallierenIntentSenderString)
                 {
                     InstallManagerService.AppInstalledAction(intent);
                 }

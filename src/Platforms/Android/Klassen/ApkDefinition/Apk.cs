@@ -451,7 +451,7 @@ namespace WelnoZa.Platforms.Android.Klassen.ApkDefinition
 
                 // The authority string must match the FileProvider declared for the app, or
                 // GetUriForFile throws.
-                global::Android.Net.Uri apkUri = AndroidX.Core.Content.FileProvider.GetUriForFile(global::Android.App.Application.Context, "de.ixritra.FileProvider", apkFile);
+                global::Android.Net.Uri apkUri = AndroidX.Core.Content.FileProvider.GetUriForFile(global::Android.App.Application.Context, Konstanten.FileProvider, apkFile);
 
                 PackageInstaller.SessionParams sessionParams = new PackageInstaller.SessionParams(PackageInstallMode.FullInstall);
                 PackageInstaller packageInstaller = context.PackageManager.PackageInstaller;
@@ -483,7 +483,7 @@ namespace WelnoZa.Platforms.Android.Klassen.ApkDefinition
             CustomLogger.TraceStart(nameof(AddApkToInstallSession), Logger);
             try
             {
-                var fileUri = AndroidX.Core.Content.FileProvider.GetUriForFile(MainActivity.Instanz, "de.ixritra.FileProvider", apkFile);
+                var fileUri = AndroidX.Core.Content.FileProvider.GetUriForFile(MainActivity.Instanz, Konstanten.FileProvider, apkFile);
 
                 CustomLogger.Information("FileUri: {uri:l}", Logger, fileUri);
 

@@ -270,11 +270,11 @@ namespace WelnoZa.Platforms.Android.Klassen.Installation
         {
             string _jsonDownloadPathBase = Konstanten.ServerBasePath;
 
-            string downloadPath = $"{_jsonDownloadPathBase}{packageName}/info.json";
+            string downloadPath = $"{_jsonDownloadPathBase}{packageName}/{ApkVersionInfo.NameAufServer}";
             if (!sonderUpdate)
                 return downloadPath;
 
-            downloadPath = $"{_jsonDownloadPathBase}Sonder_Update/{packageName}/info.json";
+            downloadPath = $"{_jsonDownloadPathBase}Sonder_Update/{packageName}/{ApkVersionInfo.NameAufServer}";
             return downloadPath;
         }
 

@@ -5,7 +5,7 @@ namespace WelnoZa.Platforms.Android.Klassen.Installation
     using WelnoZa.Platforms.Android.Klassen.Logging;
     using Serilog;
 
-    [Service(Exported = true, Enabled = true, Name = "de.ixritra.ixritra_installer.Platforms.Android.Klassen.Installation.InstallManagerService")]
+    [Service(Exported = true, Enabled = true, Name = Konstanten.InstallServiceName)]
     public class InstallManagerService : Service
     {
         public static InstallManagerService instanz;
