@@ -487,8 +487,7 @@ namespace WelnoZa.Platforms.Android.Klassen.ApkDefinition
 
                 CustomLogger.Information("FileUri: {uri:l}", Logger, fileUri);
 
-                global::Android.Content.Context appCtx = MainActivity.Instanz;
-                using var inputStream = appCtx.ContentResolver.OpenInputStream(fileUri);
+                using var inputStream = MainActivity.Instanz.ContentResolver.OpenInputStream(fileUri);
 
                 using var outputStream = session.OpenWrite("package", 0, -1);
 

@@ -136,7 +136,7 @@ namespace WelnoZa.Platforms.Android.Klassen.Download
                                             totalReads += 1;
 
                                             // berechne den Aktuellen Prozentsatz...
-                                            double prog = Math.Round((Double)(100.0 / content_length * totalRead), 2);
+                                            double prog = Math.Round(100.0 / content_length * totalRead, 2);
 
                                             // ProgressBar auf den neuen Wert setzen
                                             app.DownloadProgress = prog;

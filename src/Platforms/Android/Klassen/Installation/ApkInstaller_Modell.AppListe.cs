@@ -268,13 +268,11 @@ namespace WelnoZa.Platforms.Android.Klassen.Installation
         /// </summary>
         private static string GetJSONServerPath(string packageName, bool sonderUpdate = false)
         {
-            string _jsonDownloadPathBase = Konstanten.ServerBasePath;
-
-            string downloadPath = $"{_jsonDownloadPathBase}{packageName}/{ApkVersionInfo.NameAufServer}";
+            string downloadPath = $"{Konstanten.ServerBasePath}{packageName}/{ApkVersionInfo.NameAufServer}";
             if (!sonderUpdate)
                 return downloadPath;
 
-            downloadPath = $"{_jsonDownloadPathBase}Sonder_Update/{packageName}/{ApkVersionInfo.NameAufServer}";
+            downloadPath = $"{Konstanten.ServerBasePath}Sonder_Update/{packageName}/{ApkVersionInfo.NameAufServer}";
             return downloadPath;
         }
 
@@ -287,18 +285,17 @@ namespace WelnoZa.Platforms.Android.Klassen.Installation
 
             try
             {
-                var infoFile = apkInfo;
                 // Empty server info means no update is reported.
-                if (infoFile.versionName is null)
+                if (apkInfo.versionName is null)
                     return UpdateVorhanden;
 
                 var currentAppInfo = new ApkVersionInfo()
                 {
-                    versionCode = Convert.ToInt32(versionCode),
+                    versionCode = versionCode,
                     versionName = versionName
                 };
 
-                UpdateVorhanden = ApkVersionInfo.KönnteUpdateSein(currentAppInfo, infoFile);
+                UpdateVorhanden = ApkVersionInfo.KönnteUpdateSein(currentAppInfo, apkInfo);
                 return UpdateVorhanden;
             }
             catch (Exception ex)

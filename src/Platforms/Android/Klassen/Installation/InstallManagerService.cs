@@ -150,8 +150,8 @@ namespace WelnoZa.Platforms.Android.Klassen.Installation
                             InstallQueue
                                 .Dequeue();
 
-                        (sessionDetails.Item2 as WelnoZa.Platforms.Android.Klassen.ApkDefinition.Apk).InstallationLäuft = true;
-                        (sessionDetails.Item2 as WelnoZa.Platforms.Android.Klassen.ApkDefinition.Apk).InstallationInWarteschlange = false;
+                        sessionDetails.Item2.InstallationLäuft = true;
+                        sessionDetails.Item2.InstallationInWarteschlange = false;
 
                         // Installation der apk mit Observer
                         CommitSession(sessionDetails.Item2, sessionDetails.Item1);
@@ -224,8 +224,6 @@ namespace WelnoZa.Platforms.Android.Klassen.Installation
                     if (status_code == (int)global::Android.Content.PM.PackageInstallStatus.PendingUserAction)
                     {
                         Intent confirmationIntent = (Intent)extras.Get(global::Android.Content.Intent.ExtraIntent);
-
-                        var cc = confirmationIntent.Extras;
 
                         try
                         {
