@@ -35,9 +35,9 @@ namespace WelnoZa.Platforms.Android.Klassen.Download
             // Sonderfall: Wenn es sich um ein SonderUpdate handelt, muss dieses als erstes heruntergeladen und installiert werden
             if (app.SonderUpdate)
             {
-                var previousTuples = DownloadQueue.Prepend(app).ToList();
+                var previousApks = DownloadQueue.Prepend(app).ToList();
                 DownloadQueue.Clear();
-                previousTuples.ForEach(x => DownloadQueue.Enqueue(x));
+                previousApks.ForEach(x => DownloadQueue.Enqueue(x));
             }
             else
             {

@@ -184,26 +184,26 @@ namespace WelnoZa.Platforms.Android.Klassen.Installation
         {
             PackageManager pm = MainActivity.Instanz.PackageManager;
             bool isDebug = istInstalliert && MainActivity.GetIstAppDebug(packageName);
-            string buttonText = string.Empty;
-            ApkVersionInfo lokaleInfo = await GetServerAppInfoAsync(packageName);
+            string versionName = string.Empty;
+            ApkVersionInfo serverInfo = await GetServerAppInfoAsync(packageName);
 
             var versionCode = 0;
 
             if (istInstalliert)
             {
                 PackageInfo packageInfo = MainActivity.GetPackageInfo(packageName);
-                buttonText = packageInfo.VersionName;
+                versionName = packageInfo.VersionName;
                 versionCode = packageInfo.VersionCode;
             }
             else
             {
-                buttonText = lokaleInfo.versionName;
-                versionCode = lokaleInfo.versionCode;
+                versionName = serverInfo.versionName;
+                versionCode = serverInfo.versionCode;
             }
 
             try
             {
-                buttonText = isDebug ? buttonText + " - Debug" : buttonText;
+                versionName = isDebug ? versionName + " - Debug" : versionName;
 
                 #region Check Update Available
 
@@ -212,7 +212,7 @@ namespace WelnoZa.Platforms.Android.Klassen.Installation
                 // AnyDesk is never checked for updates; it has no server info.
                 if (packageName != "com.anydesk.anydeskandroid")
                 {
-                    UpdateVorhanden = istInstalliert && IsUpdateAvailableAsync(buttonText, versionCode, lokaleInfo);
+                    UpdateVorhanden = istInstalliert && IsUpdateAvailable(versionName, versionCode, serverInfo);
                 }
 
                 #endregion Check Update Available
@@ -226,7 +226,7 @@ namespace WelnoZa.Platforms.Android.Klassen.Installation
                     Name = lstPackages[packageName][1],
                     IstDebug = isDebug,
                     IstInstalliert = istInstalliert,
-                    VersionName = $"v{buttonText}",
+                    VersionName = $"v{versionName}",
                     AppType = (eApps)int.Parse(lstPackages[packageName][lstPackages[packageName].Length - 1]),
                     UpdateVorhanden = UpdateVorhanden,
                     Aktion = actionEnum,
@@ -276,7 +276,7 @@ namespace WelnoZa.Platforms.Android.Klassen.Installation
             return downloadPath;
         }
 
-        private static bool IsUpdateAvailableAsync(string versionName, int versionCode, ApkVersionInfo apkInfo)
+        private static bool IsUpdateAvailable(string versionName, int versionCode, ApkVersionInfo apkInfo)
         {
             bool UpdateVorhanden = false;
 
